@@ -289,7 +289,10 @@ namespace GameModeCore
     [HarmonyLib.HarmonyPatch(typeof(Server), nameof(Server.OnStartClient))]
     internal static class ServerStartPatch
     {
-        private static void Postfix() => GameModeNetwork.Register();
+        /// <summary>
+        /// On the host, the chosen mode becomes the active one.
+        /// </summary>
+        private static void Postfix() { GameModeNetwork.Register(); if (GameModeNetwork.IsServer) GameModeApi.Activate(GameModeApi.SelectedModeId); }
     }
 
     [HarmonyLib.HarmonyPatch(typeof(Server), nameof(Server.OnStopClient))]
