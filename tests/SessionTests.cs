@@ -64,6 +64,17 @@ public class SessionTests
     }
 
     [Fact]
+    public void HelloAdvertisesOnlyTheFirst64Modes()
+    {
+        using var host = Game.Host(out int port, Native);
+        // Classic and 63 others fill the hello, so the host's mode, 65th, is never sent.
+        var modes = Enumerable.Range(0, 63).SelectMany(i => new[] { "--mode", $"tests.filler{i}:1:native" }).Concat(new[] { "--mode", Native });
+        using var client = new Game(modes.ToArray()).Do($"join {port}");
+
+        client.WaitFor("The host requires test.native.");
+    }
+
+    [Fact]
     public void ManagedHostHoldsSpawnsAndOpeningsUntilItStartsGameplay()
     {
         using var host = Game.Host(out int port, Managed);
