@@ -68,8 +68,8 @@ namespace GameModeCore
             if (definition.Id == ClassicModeId) throw new InvalidOperationException("The built-in Classic mode cannot be replaced.");
             Add(definition);
             // If the host's mode was activated before this plugin registered it, registering it
-            // clears the "not installed" block.
-            if (ActiveModeId == definition.Id) { _blockedReason = null; ActiveModeChanged?.Invoke(); }
+            // clears the "not installed" block. An explicit reason, such as a rejection, stays.
+            if (ActiveModeId == definition.Id) { if (_blockedReason == NotInstalledReason(definition.Id)) _blockedReason = null; ActiveModeChanged?.Invoke(); }
             GameModeUi.Refresh();
         }
 
@@ -93,12 +93,13 @@ namespace GameModeCore
 
         internal static void Activate(string modeId, string? blockedReason = null)
         {
+            // An explicit reason wins. Otherwise an unregistered mode is blocked as not installed.
+            blockedReason ??= Definitions.ContainsKey(modeId) ? null : NotInstalledReason(modeId);
             // Both the id and the block reason count as a change, so a new rejection message still
             // raises ActiveModeChanged.
             bool changed = !string.Equals(ActiveModeId, modeId, StringComparison.Ordinal) || _blockedReason != blockedReason;
             ActiveModeId = modeId;
-            // An explicit reason wins. Otherwise an unregistered mode is blocked as not installed.
-            _blockedReason = blockedReason ?? (Definitions.ContainsKey(modeId) ? null : $"Required game mode '{modeId}' is not installed.");
+            _blockedReason = blockedReason;
             // The selection only follows modes that can actually run here.
             if (Definitions.ContainsKey(modeId)) SelectedModeId = modeId;
             // Every activation needs a fresh ready signal before managed startup counts as ready
@@ -115,6 +116,7 @@ namespace GameModeCore
             return reason.Length == 0 && Definitions.ContainsKey(ActiveModeId);
         }
 
+        private static string NotInstalledReason(string modeId) => $"Required game mode '{modeId}' is not installed.";
         internal static GameModeDefinition? Get(string id) => Definitions.TryGetValue(id, out var definition) ? definition : null;
         internal static void NotifyManagedStartupReady() { IsManagedStartupReady = true; ManagedStartupReady?.Invoke(); }
         internal static void ResetManagedStartup() => IsManagedStartupReady = false;

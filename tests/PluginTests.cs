@@ -37,4 +37,16 @@ public class PluginTests
         Assert.Equal((2, GameModeStartupPolicy.Managed), (mode.NetworkVersion, mode.StartupPolicy));
         Assert.False(GameModeApi.TryGet("TESTS.MODE", out _));
     }
+
+    [Fact]
+    public void HostsRejectionStaysWhenItsModeIsRegisteredLater()
+    {
+        // As a refused client does: adopt the host's mode, not yet registered, with its reason.
+        typeof(GameModeApi).GetMethod("Activate", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, new object?[] { "tests.late", "The host requires tests.late." });
+        GameModeApi.Register(new GameModeDefinition("tests.late", "Late"));
+
+        var canStart = new object?[] { null };
+        Assert.False((bool)typeof(GameModeApi).GetMethod("CanStart", BindingFlags.Static | BindingFlags.NonPublic)!.Invoke(null, canStart)!);
+        Assert.Equal("The host requires tests.late.", canStart[0]);
+    }
 }
