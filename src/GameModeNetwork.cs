@@ -15,23 +15,9 @@ namespace GameModeCore
     /// <summary>
     /// Parallel arrays: ModeIds[i] is paired with NetworkVersions[i].
     /// </summary>
-    internal readonly record struct ModeHello : IBroadcast
-    {
-        public ModeHello(string[] ModeIds, int[] NetworkVersions) { this.ModeIds = ModeIds; this.NetworkVersions = NetworkVersions; }
-        public string[] ModeIds { get; init; }
-        public int[] NetworkVersions { get; init; }
-        public void Deconstruct(out string[] ModeIds, out int[] NetworkVersions) { ModeIds = this.ModeIds; NetworkVersions = this.NetworkVersions; }
-    }
+    internal readonly record struct ModeHello(string[] ModeIds, int[] NetworkVersions) : IBroadcast;
 
-    internal readonly record struct ModeReply : IBroadcast
-    {
-        public ModeReply(string ModeId, int NetworkVersion, bool Accepted, string Message) { this.ModeId = ModeId; this.NetworkVersion = NetworkVersion; this.Accepted = Accepted; this.Message = Message; }
-        public string ModeId { get; init; }
-        public int NetworkVersion { get; init; }
-        public bool Accepted { get; init; }
-        public string Message { get; init; }
-        public void Deconstruct(out string ModeId, out int NetworkVersion, out bool Accepted, out string Message) { ModeId = this.ModeId; NetworkVersion = this.NetworkVersion; Accepted = this.Accepted; Message = this.Message; }
-    }
+    internal readonly record struct ModeReply(string ModeId, int NetworkVersion, bool Accepted, string Message) : IBroadcast;
 
     /// <summary>
     /// Has no payload; its writer writes nothing and its reader consumes nothing.
