@@ -85,7 +85,7 @@ namespace GameModeCore
 
         internal static void Select(string modeId)
         {
-            if (!Definitions.ContainsKey(modeId)) throw new System.Collections.Generic.KeyNotFoundException($"Game mode '{modeId}' is not registered.");
+            if (!Definitions.ContainsKey(modeId)) throw new KeyNotFoundException($"Game mode '{modeId}' is not registered.");
             SelectedModeId = modeId;
             GameModeUi.Refresh();
         }

@@ -294,7 +294,7 @@ namespace GameModeCore
         /// Returning false skips the original spawn. The captured call runs it later, and it passes
         /// this prefix because _bypassSpawn is set.
         /// </summary>
-        private static bool Prefix(UnityEngine.Vector3 __0, UnityEngine.Vector3 __1, UnityEngine.Vector3 __2, UnityEngine.Vector3 __3, UnityEngine.Vector3 __4, UnityEngine.Vector3 __5, UnityEngine.Vector3 __6, UnityEngine.Vector3 __7, UnityEngine.Vector3 __8, UnityEngine.Vector3 __9, byte __10, byte __11, byte __12, bool __13, FishNet.Connection.NetworkConnection? __14)
+        private static bool Prefix(UnityEngine.Vector3 __0, UnityEngine.Vector3 __1, UnityEngine.Vector3 __2, UnityEngine.Vector3 __3, UnityEngine.Vector3 __4, UnityEngine.Vector3 __5, UnityEngine.Vector3 __6, UnityEngine.Vector3 __7, UnityEngine.Vector3 __8, UnityEngine.Vector3 __9, byte __10, byte __11, byte __12, bool __13, NetworkConnection? __14)
             => GameModeNetwork.AllowOrDeferSpawn(__14, () => Server.Instance.RpcLogic___SpawnPlayer___1871804056(__0, __1, __2, __3, __4, __5, __6, __7, __8, __9, __10, __11, __12, __13, __14));
     }
 
